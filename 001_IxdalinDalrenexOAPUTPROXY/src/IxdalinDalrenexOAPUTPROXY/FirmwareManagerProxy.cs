@@ -62,7 +62,7 @@ namespace Ixdalin.Dalrenex
             }
 
             OcaStatus ret = NativeOapFirmware.AddOAPImageData((ushort) SessionID, (uint) id,
-                                              (OcaBlob*) imageData);
+                                              imageData);
 
             GC.KeepAlive(imageData);
 
@@ -81,7 +81,7 @@ namespace Ixdalin.Dalrenex
                 throw new ArgumentNullException("crc");
             }
 
-            OcaStatus ret = NativeOapFirmware.VerifyOAPImage((ushort) SessionID, (OcaBlob*) crc);
+            OcaStatus ret = NativeOapFirmware.VerifyOAPImage((ushort) SessionID, crc);
 
             GC.KeepAlive(crc);
 

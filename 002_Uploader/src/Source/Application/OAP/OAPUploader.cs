@@ -24,6 +24,8 @@ using Ixdalin.Dalrenex.DataTypes;
 using Ixdalin.Dalrenex.Helpers;
 using Ixdalin.Dalrenex.HostInterface.Interfaces;
 using Ixdalin.CAP.OCP.IBonjourServices;
+using Ixdalin.Dalrenex.FirmwareUploadTool.Contracts;
+using Ixdalin.Dalrenex.FirmwareUploadTool.Upload.Domain;
 
 namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
 {
@@ -678,7 +680,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
 
                 OcpStatus status = m_ocpFirmwareManagerProxy.BeginOAPComponentUpdate(ComponentType, m_data);
 
-                if (OcpStatus.Ok == status)
+                if (OcpStatus.STATUS_OK == status)
                 {
                     OcfHostInterface.LogInfo("BeginOAPComponentUpdate sent successfully for {0} and  size {1}", ComponentType, m_data.Length);
 
@@ -764,7 +766,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                 {
                     OAPOCAFirmwareManagerState state = m_ocaFirmwareManagerProxy.GetState();
 
-                    if (OAPOCAFirmwareManagerState.StatusUpdating == state)
+                    if (OAPOCAFirmwareManagerState.Updating == state)
                     {
                         OcfHostInterface.LogInfo("STATUS_UPDATING received from {0}:{1}", HostOrIpAddress, Port);
 
@@ -929,7 +931,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                     {
                         OAPOCAFirmwareManagerState imageState = m_ocaFirmwareManagerProxy.GetState();
 
-                        if (OAPOCAFirmwareManagerState.StatusReceived == imageState)
+                        if (OAPOCAFirmwareManagerState.Received == imageState)
                         {
                             m_bytesSent += (int)m_bytesToSend;
 
@@ -969,7 +971,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
 
                 OcpStatus result = m_ocpFirmwareManagerProxy.VerifyOAPImage(m_crc);
 
-                if (OcpStatus.Ok != result)
+                if (OcpStatus.STATUS_OK != result)
                 {
                     m_bFailed = true;
                     OcfHostInterface.LogError("Verification of {0} for {1} to {2}:{3} failed. Result = {4}",
@@ -1060,7 +1062,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                         m_ocaFirmwareManagerProxy = new OAPOCAFirmwareManagerProxy(m_ocaSessionID);
                         OAPOCAFirmwareManagerState state = m_ocaFirmwareManagerProxy.GetState();
 
-                        if (OAPOCAFirmwareManagerState.StatusOperational == state)
+                        if (OAPOCAFirmwareManagerState.Operational == state)
                         {
                             m_uploadState = UploadState.Ending;
                         }
