@@ -66,7 +66,9 @@ namespace Example
                 m_port = port;
             }
 
-            public event EventHandler<DiscoveredDeviceEventArgs> DeviceDiscovered { add { } remove { } }
+#pragma warning disable CS0067 // The one device here is never rediscovered.
+            public event EventHandler<DiscoveredDeviceEventArgs> DeviceDiscovered;
+#pragma warning restore CS0067
 
             public string PskIdentity => DalrenexHostInterface.DefaultPskIdentity;
 

@@ -120,15 +120,9 @@ namespace Oca.Occ.Proxies.Managers
 
 namespace Oca.Occ.Proxies.Managers.Events
 {
-    public abstract class OcaFirmwareManagerEventHandler : IDisposable
+    public abstract class OcaFirmwareManagerEventHandler
     {
         protected bool m_bDisposed;
-
-        public void Dispose()
-        {
-            Dispose(true);
-            GC.SuppressFinalize(this);
-        }
 
         protected virtual void Dispose(bool bDisposing)
         {
@@ -155,14 +149,10 @@ namespace Oca.Ocp1
         {
             Host = (string)host;
             Port = (ushort)port;
-            Secure = (bool)secure;
-            PskIdentity = (string)pskIdentity;
         }
 
         public string Host { get; }
         public ushort Port { get; }
-        public bool Secure { get; }
-        public string PskIdentity { get; }
     }
 }
 
