@@ -122,6 +122,15 @@ namespace Tests
         }
 
         [Fact]
+        public void DeviceGoneWhileWaitingEndsInError()
+        {
+            // Steps: Idle, CheckParameters, Connecting, Starting (Begin), WaitingForStateUpdating, SendingData (packet 1).
+            // Gone before the packet's ack: the session is lost. Gone before the updating state: its time-out ends it.
+            Assert.Equal(new[] { FirmwareUploadStatus.Error }, StopDeviceAfter(6));
+            Assert.Equal(new[] { FirmwareUploadStatus.Error }, StopDeviceAfter(4));
+        }
+
+        [Fact]
         public void RediscoveryMovesThePortAndTheRegistrationType()
         {
             OAPDECTModule uploader = Prepare(new OAPDECTModule(), "_http._tcp.", m_data, m_crc);
@@ -174,10 +183,24 @@ namespace Tests
         {
             m_statuses.Clear();
             m_progress.Clear();
-            while (uploader.ExecuteUploadStep())
+            // A run that never ends stops here and shows no final status.
+            for (int step = 0; step < 1000 && uploader.ExecuteUploadStep(); step++)
             {
             }
             return new List<FirmwareUploadStatus>(m_statuses);
+        }
+
+        private List<FirmwareUploadStatus> StopDeviceAfter(int steps)
+        {
+            using OAPDevice device = new OAPDevice();
+            OAPDECTModule uploader = Prepare(new OAPDECTModule(), "_ocp._tcp.", m_data, m_crc);
+            uploader.Port = device.Port;
+            for (int step = 0; step < steps; step++)
+            {
+                uploader.ExecuteUploadStep();
+            }
+            device.Dispose();
+            return Run(uploader);
         }
 
         private OcaSessionID ConnectOca()

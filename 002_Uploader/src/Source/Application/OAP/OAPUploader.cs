@@ -750,6 +750,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                         Thread.Sleep(500);
                     }
                 }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                }
             }
             else if ((FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
                      || (FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase)))
@@ -776,6 +781,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                     {
                         Thread.Sleep(500);
                     }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else
@@ -826,6 +836,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                     {
                         m_uploadState = UploadState.WaitForStatusReceived;
                     }                   
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else if ((FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -913,6 +928,16 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                             }
                         }
                     }
+                    else
+                    {
+                        m_bFailed = true;
+                        m_uploadState = UploadState.Ending;
+                    }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else if ((FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
@@ -949,6 +974,16 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                             }
                         }
                     }
+                    else
+                    {
+                        m_bFailed = true;
+                        m_uploadState = UploadState.Ending;
+                    }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else
@@ -1051,6 +1086,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                         }
                     }
                 }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
+                }
             }
             else if ((FirmwareUploadManagerHelpers.REG_TYPE_OCA.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
                      || (FirmwareUploadManagerHelpers.REG_TYPE_OCA_SEC.Equals(m_registrationType, StringComparison.OrdinalIgnoreCase)))
@@ -1071,6 +1111,11 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                             Thread.Sleep(3000);
                         }
                     }
+                }
+                else
+                {
+                    m_bFailed = true;
+                    m_uploadState = UploadState.Ending;
                 }
             }
             else
