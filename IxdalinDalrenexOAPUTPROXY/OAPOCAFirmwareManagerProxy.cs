@@ -28,7 +28,7 @@ namespace Ixdalin.Dalrenex
         /// <returns>Oap Device Mode</returns>
         public OAPDeviceMode StartOAPImageUpdate()
         {
-            return (OAPDeviceMode) NativeOapFirmware.StartOAPImageUpdate((ushort) SessionID);
+            return NativeOapFirmware.StartOAPImageUpdate((ushort) SessionID);
         }
 
         /// <summary>
@@ -44,7 +44,7 @@ namespace Ixdalin.Dalrenex
                 throw new ArgumentNullException("Length");
             }
 
-            return (OcaStatus) NativeOapFirmware.BeginOAPImageUpdate((ushort) SessionID, componentType,
+            return NativeOapFirmware.BeginOAPImageUpdate((ushort) SessionID, componentType,
                                                      (uint) (int) length);
         }
 
@@ -54,7 +54,7 @@ namespace Ixdalin.Dalrenex
         /// <param name="id">Sequence record ID</param>
         /// <param name="imageData">Image data</param>
         /// <returns>OCA Status</returns>
-        public unsafe OcaStatus AddOAPImageData(OcaUint32 id, OcaBlob imageData)
+        public OcaStatus AddOAPImageData(OcaUint32 id, OcaBlob imageData)
         {
             if (imageData == null)
             {
@@ -66,7 +66,7 @@ namespace Ixdalin.Dalrenex
 
             GC.KeepAlive(imageData);
 
-            return (OcaStatus) ret;
+            return ret;
         }
 
         /// <summary>
@@ -74,7 +74,7 @@ namespace Ixdalin.Dalrenex
         /// </summary>
         /// <param name="crc">Checksum Blob</param>
         /// <returns>OCA Status</returns>
-        public unsafe OcaStatus VerifyOAPImage(OcaBlob crc)
+        public OcaStatus VerifyOAPImage(OcaBlob crc)
         {
             if (crc == null)
             {
@@ -85,7 +85,7 @@ namespace Ixdalin.Dalrenex
 
             GC.KeepAlive(crc);
 
-            return (OcaStatus) ret;
+            return ret;
         }
 
         /// <summary>
@@ -94,7 +94,7 @@ namespace Ixdalin.Dalrenex
         /// <returns>OCA Status</returns>
         public OcaStatus EndOAPImageData()
         {
-            return (OcaStatus) NativeOapFirmware.EndOAPImageData((ushort) SessionID);
+            return NativeOapFirmware.EndOAPImageData((ushort) SessionID);
         }
 
         /// <summary>
@@ -103,7 +103,7 @@ namespace Ixdalin.Dalrenex
         /// <returns>State</returns>
         public OAPOCAFirmwareManagerState GetState()
         {
-            return (OAPOCAFirmwareManagerState) NativeOapFirmware.GetState((ushort) SessionID);
+            return NativeOapFirmware.GetState((ushort) SessionID);
         }
     }
 }
