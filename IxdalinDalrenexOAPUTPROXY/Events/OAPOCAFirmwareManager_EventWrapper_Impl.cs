@@ -11,7 +11,7 @@ public partial class OAPOCAFirmwareManagerEventHandler : OcaFirmwareManagerEvent
         if (!m_bDisposed)
             // Normal Dispose call - last call of the proxy is made
         {
-            ank();
+            ReleaseUnmanaged();
         }
         m_bDisposed = true;
     }
@@ -34,7 +34,7 @@ public partial class OAPOCAFirmwareManagerEventHandler : OcaFirmwareManagerEvent
         {
             try
             {
-                ank();
+                ReleaseUnmanaged();
             }
             finally
             {

@@ -80,10 +80,10 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
         /// <summary>
         /// Begin OAP Component update.
         /// </summary>
-        /// <param name="Component">OAP.</param>
-        /// <param name="size">OAP image data.</param>
+        /// <param name="component">OAP.</param>
+        /// <param name="imageData">OAP image data.</param>
         /// <returns>Ocp status.</returns>
-        public OcpStatus BeginOAPComponentUpdate(OcpComponent Component, byte[] size)
+        public OcpStatus BeginOAPComponentUpdate(OcpComponent component, byte[] imageData)
         {
             //Construct a new array with the size of 7.
             byte[] sendData = new byte[7];
@@ -94,8 +94,8 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
 
             //Write the required Method arguments.
             writer.Write((byte)METHOD_BEGINUPDATE_SUCCESSCODE);
-            writer.Write((ushort)Component);
-            writer.Write((uint)size.Length);
+            writer.Write((ushort)component);
+            writer.Write((uint)imageData.Length);
 
             OcpMethodID methodID = new OcpMethodID(OAPFIRMWAREMANAGER_CLASSID, OAPFIRMWAREMANAGER_BEGINOAPCOMPONENTUPDATE_METHODID);
             OcpStatus status = this.SendCommandWithResponse(methodID, sendData, out response);
@@ -173,7 +173,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
         {
             byte[] sendData = new byte[1];
             byte[] response = null;
-            OcpOAPFirmwareManagerState status = OcpOAPFirmwareManagerState.STATUS_ERROR;
+            OcpOAPFirmwareManagerState state = OcpOAPFirmwareManagerState.STATUS_ERROR;
 
             OcpMethodID methodID = new OcpMethodID(OAPFIRMWAREMANAGER_CLASSID, GET_STATE);
             NetworkBinaryWriter writer = new NetworkBinaryWriter(sendData);
@@ -181,10 +181,10 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
             OcpStatus retStatus = this.SendCommandWithResponse(methodID, sendData, out response);
             if (retStatus == OcpStatus.STATUS_OK)
             {
-                status = (OcpOAPFirmwareManagerState)response[1];
+                state = (OcpOAPFirmwareManagerState)response[1];
             }
 
-            return status;
+            return state;
         }
 
         #endregion Public methods
