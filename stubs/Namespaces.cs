@@ -1,4 +1,4 @@
-// Stand-in declarations of the namespaces that the first commit imports but uses no member of.
+// Stand-in declarations of the namespaces that the code imports but uses no member of.
 namespace Oca.HostInterface.Interfaces { internal static class Namespace { } }
 namespace Oca.Occ.Interfaces.Framework { internal static class Namespace { } }
 namespace Oca.Occ.Interfaces.Management { internal static class Namespace { } }

@@ -805,8 +805,6 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
             if (("_ocp-updt._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase))
                      || ("_ocp._tcp.".Equals(m_registrationType, StringComparison.OrdinalIgnoreCase)))
             {
-                DateTime currentTime = DateTime.Now;
-
                 if (OcpCommandHandlerController.Instance.IsSessionIDValid(m_ocpSessionID))
                 {
                     m_bytesToSend = (uint)(m_data.Length - m_bytesSent);
