@@ -660,7 +660,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                 m_bFailed = true;
                 m_uploadState = UploadState.Finished;
                 OcfHostInterface.LogError("Could not connect to upload {0} on {1}:{2}",
-                                          (DalrenexComponent)(ushort)ComponentType,
+                                          (DalrenexComponent)ComponentType,
                                           HostOrIpAddress,
                                           Port);
             }
@@ -700,7 +700,7 @@ namespace Ixdalin.Dalrenex.FirmwareUploadTool.Upload.OAP
                 m_ocaFirmwareManagerProxy = new OAPOCAFirmwareManagerProxy (m_ocaSessionID);
 
                 //Starting sending the data
-                OcaStatus status = m_ocaFirmwareManagerProxy.BeginOAPImageUpdate((OcaComponent)(int)(ushort)ComponentType, new OcaInt32(m_data.Length));
+                OcaStatus status = m_ocaFirmwareManagerProxy.BeginOAPImageUpdate((OcaComponent)ComponentType, new OcaInt32(m_data.Length));
 
                 if (OcaStatus.OK == status)
                 {
